@@ -27,9 +27,8 @@ namespace bancodados
             string m_exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             Directory.SetCurrentDirectory(m_exePath);
 
-            // The writer is opened only when the file does not exist yet; once it exists, a later
-            // process start leaves the log null and nothing is written.
-            if (!File.Exists("banco_dados.log"))
+            // The writer is opened once per process and appends to the file.
+            if (log == null)
             {
                 log = new StreamWriter("banco_dados.log", true, System.Text.Encoding.Default);
                 log.AutoFlush = true;
@@ -108,10 +107,8 @@ namespace bancodados
                     try
                     {
                         string strPATH = Environment.GetEnvironmentVariable("PATH");
-                        // This looks for the literal text "INFORMIXDIR" in PATH, not for the
-                        // resolved folder, so the bin folder is appended on each call unless PATH
-                        // holds that text.
-                        if (!strPATH.Contains("INFORMIXDIR"))
+                        // The bin folder is appended only when PATH does not hold the folder yet.
+                        if (!strPATH.Contains(strINFORMIXDIR))
                         {
                             Environment.SetEnvironmentVariable("PATH", strPATH + ";" + strINFORMIXDIR + @"\bin", EnvironmentVariableTarget.Process);
                         }
