@@ -10,8 +10,7 @@
 typedef struct handle
 {
     int code;
-    char msg[128], user[64], pass[64], ds[64];
-    struct handle *srv;
+    char msg[128], user[64], pass[64];
 } handle;
 
 static int conta(char *user, char *pass, char *ds)
@@ -49,13 +48,11 @@ int OCIServerAttach(handle *srv, handle *err, const char *dblink, int len, unsig
     char user[64], pass[64], ds[64];
     if (!conta(user, pass, ds) || strcasecmp(dblink, ds) != 0)
         return erro(err, 12154, "TNS:could not resolve the connect identifier specified");
-    snprintf(srv->ds, sizeof srv->ds, "%s", dblink);
     return 0;
 }
 
 int OCIAttrSet(handle *h, unsigned type, void *attr, unsigned size, unsigned attrtype, handle *err)
 {
-    if (attrtype == 6) h->srv = attr;
     if (attrtype == 22) snprintf(h->user, sizeof h->user, "%s", (char *)attr);
     if (attrtype == 23) snprintf(h->pass, sizeof h->pass, "%s", (char *)attr);
     return 0;
