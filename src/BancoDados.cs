@@ -22,15 +22,13 @@ namespace bancodados
 
         public static DbConnection Conecta(string tipo, string host, string banco, string usuario, string senha)
         {
-            // The log file name is relative, so the working directory is moved to the assembly's
-            // folder first; this changes the current directory for the whole process.
+            // The log file sits in the assembly's folder; the working directory is left alone.
             string m_exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            Directory.SetCurrentDirectory(m_exePath);
 
             // The writer is opened once per process and appends to the file.
             if (log == null)
             {
-                log = new StreamWriter("banco_dados.log", true, System.Text.Encoding.Default);
+                log = new StreamWriter(Path.Combine(m_exePath, "banco_dados.log"), true, System.Text.Encoding.Default);
                 log.AutoFlush = true;
             }
 
@@ -150,6 +148,7 @@ namespace bancodados
                                 log.WriteLine("Exception Conn.Open() Resumido: " + e.Message);
                                 log.WriteLine("Exception Conn.Open() Completo: " + e.StackTrace);
                             }
+                            throw;
                         }
 
 
@@ -177,6 +176,7 @@ namespace bancodados
                             log.WriteLine("Exception Conn.Open() Resumido: " + e.Message);
                             log.WriteLine("Exception Conn.Open() Completo: " + e.StackTrace);
                         }
+                        throw;
                     }
 
                     return conn;
@@ -201,6 +201,7 @@ namespace bancodados
                             log.WriteLine("Exception Conn.Open() Resumido: " + e.Message);
                             log.WriteLine("Exception Conn.Open() Completo: " + e.StackTrace);
                         }
+                        throw;
                     }
 
                     return conn;
@@ -225,6 +226,7 @@ namespace bancodados
                             log.WriteLine("Exception Conn.Open() Resumido: " + e.Message);
                             log.WriteLine("Exception Conn.Open() Completo: " + e.StackTrace);
                         }
+                        throw;
                     }
 
                     return conn;

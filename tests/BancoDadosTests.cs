@@ -78,12 +78,12 @@ namespace bancodados
         [InlineData("SQLServer", "127.0.0.1,14330", "vendas", "sa", "Login failed for user 'sa'.")]
         [InlineData("Oracle", "ignorado", "VENDAS", "scott", "ORA-01017")]
         [InlineData("Informix", "ol_bancodados", "vendas", "informix", "Incorrect password")]
-        public void Conecta_SenhaErradaVoltaFechadaComMotivoNoLog(string tipo, string host, string banco, string usuario, string motivo)
+        public void Conecta_SenhaErradaLancaComMotivoNoLog(string tipo, string host, string banco, string usuario, string motivo)
         {
             int antes = LeLog().Length;
-            DbConnection conn = BancoDados.Conecta(tipo, host, banco, usuario, "errada");
+            Exception e = Assert.ThrowsAny<Exception>(() => BancoDados.Conecta(tipo, host, banco, usuario, "errada"));
             string log = LeLog().Substring(antes);
-            Assert.Equal(ConnectionState.Closed, conn.State);
+            Assert.StartsWith(motivo, e.Message);
             Assert.Contains("bancodados v1.0.8 18/12/2017", log);
             Assert.Contains("tipo: " + tipo + "\nhost: " + host + "\nbanco: " + banco + "\nusuario: " + usuario +
                 "\nsenha: ********\n", log);
