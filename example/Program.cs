@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Data.Common;
 
 namespace bancodados
@@ -20,10 +19,7 @@ namespace bancodados
                 return;
             }
             Console.WriteLine(conn.GetType().FullName + " " + conn.State);
-            if (conn.State == ConnectionState.Open)
-            {
-                Console.WriteLine(conn.ServerVersion);
-            }
+            Console.WriteLine(conn.ServerVersion);
         }
     }
 }

@@ -22,12 +22,11 @@ namespace bancodados
 
         public static DbConnection Conecta(string tipo, string host, string banco, string usuario, string senha)
         {
-            // The log file sits in the assembly's folder; the working directory is left alone.
-            string m_exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-
-            // The writer is opened once per process and appends to the file.
+            // The writer is opened once per process and appends to the file, which sits in the
+            // assembly's folder; the working directory is left alone.
             if (log == null)
             {
+                string m_exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 log = new StreamWriter(Path.Combine(m_exePath, "banco_dados.log"), true, System.Text.Encoding.Default);
                 log.AutoFlush = true;
             }
