@@ -4,8 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Data.Common;
 
-using System.Xml.Serialization;
-
 namespace bancodados
 {
     /// <summary>
@@ -27,7 +25,7 @@ namespace bancodados
             if (log == null)
             {
                 string m_exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                log = new StreamWriter(Path.Combine(m_exePath, "banco_dados.log"), true, System.Text.Encoding.Default);
+                log = new StreamWriter(Path.Combine(m_exePath, "banco_dados.log"), true, Encoding.Default);
                 log.AutoFlush = true;
             }
 
