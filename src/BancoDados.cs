@@ -24,8 +24,8 @@ namespace bancodados
             // assembly's folder; the working directory is left alone.
             if (log == null)
             {
-                string m_exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                log = new StreamWriter(Path.Combine(m_exePath, "banco_dados.log"), true, Encoding.Default);
+                string pasta = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                log = new StreamWriter(Path.Combine(pasta, "banco_dados.log"), true, Encoding.Default);
                 log.AutoFlush = true;
             }
 
